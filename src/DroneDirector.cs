@@ -189,7 +189,7 @@ public sealed class DroneDirector : MonoBehaviour
             {
                 // The first drone seen for each token wins in its group, and later duplicates are
                 // ignored.
-                Dictionary<int, UtilityDrone> group = d.Kind == DroneKind.GrowthRate ? primary : secondary;
+                Dictionary<int, UtilityDrone> group = d.Kind == DroneKind.LinkA ? primary : secondary;
                 if (!group.ContainsKey(d.PairToken)) group.Add(d.PairToken, d);
             }
         bool host = NativeAccess.Host;

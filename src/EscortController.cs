@@ -264,6 +264,80 @@ public static partial class EscortController
         s.Phase = Phase.GaveUp;
     }
 
+    // ---------- doors ----------
+    /// <summary>
+    /// Works a closed door that stands within reach on the way to the current corner. Returns true
+    /// while this step is spent on a door, so the caller neither flies nor counts a stall.
+    /// </summary>
+    private static bool OpenDoor(State s, Rigidbody rb, Vector3 pos, float dt, float hover)
+    {
+        if (s.Corners.Count == 0) return false;
+        Vector3 corner = s.Corners[Mathf.Min(s.Corner, s.Corners.Count - 1)];
+        Vector3 ahead = corner - pos; ahead.y = 0f;
+        HingeJoint joint = s.Door != null ? s.Door.GetComponent<HingeJoint>() : null;
+        if (joint == null || !s.Door.gameObject.activeInHierarchy)
+        {
+            s.Door = null;
+            // Looks ahead toward the corner, no farther than the reach; the nearest door hit that is
+            // not being ignored and still less open than the open angle is taken.
+            float reach = Mathf.Min(ahead.magnitude, DroneRules.EscortDoorReach);
+            if (reach < 1e-3f) return false;
+            int count = Physics.RaycastNonAlloc(pos, ahead / ahead.magnitude, doorHits, reach, doorMask, QueryTriggerInteraction.Ignore);
+            float nearest = float.MaxValue;
+            for (int i = 0; i < count; i++)
+            {
+                RaycastHit hit = doorHits[i]; doorHits[i] = default(RaycastHit);
+                PhysGrabHinge door = hit.collider != null ? hit.collider.GetComponentInParent<PhysGrabHinge>() : null;
+                HingeJoint hinge = door != null ? door.GetComponent<HingeJoint>() : null;
+                if (hinge == null || hit.distance >= nearest ||
+                    s.DoorIgnoreUntil.TryGetValue(door, out float until) && Time.time < until ||
+                    Mathf.Abs(DoorAngle(door, hinge)) >= DroneRules.EscortDoorOpenAngle) continue;
+                nearest = hit.distance; s.Door = door; joint = hinge;
+            }
+            if (s.Door == null) return false;
+            s.DoorTime = 0f; s.DoorPull = false;
+            s.DoorStartAngle = DoorAngle(s.Door, joint);
+            // Pushes: the sign turns the door leaf away from the cargo, along the way ahead.
+            Vector3 axis = s.Door.transform.TransformDirection(joint.axis).normalized;
+            Vector3 leaf = s.Door.transform.position - s.Door.transform.TransformPoint(joint.anchor);
+            s.DoorSign = Vector3.Dot(Vector3.Cross(axis, leaf), ahead) < 0f ? -1 : 1;
+        }
+        PhysGrabHinge current = s.Door;
+        Rigidbody body = current.GetComponent<Rigidbody>();
+        float angle = DoorAngle(current, joint);
+        s.DoorTime += dt;
+        // Open past the open angle: counted, ignored for ten seconds, and the escort goes on. After
+        // the give-up time the door is ignored the same way without being counted.
+        bool open = Mathf.Abs(angle) >= DroneRules.EscortDoorOpenAngle;
+        if (open || s.DoorTime > DroneRules.EscortDoorGiveUpTime)
+        {
+            if (open) s.DoorsOpened++;
+            s.DoorIgnoreUntil[current] = Time.time + 10f;
+            if (body != null && !body.isKinematic) body.AddTorque(-body.angularVelocity, ForceMode.VelocityChange);
+            s.Door = null;
+            return false;
+        }
+        // A door that has not moved from its start angle after the flip time is pulled instead.
+        if (!s.DoorPull && s.DoorTime > DroneRules.EscortDoorFlipTime && Mathf.Abs(angle - s.DoorStartAngle) < 5f)
+        {
+            s.DoorPull = true; s.DoorSign = -s.DoorSign;
+        }
+        if (body != null && !body.isKinematic)
+        {
+            Vector3 spin = current.transform.TransformDirection(joint.axis).normalized * (DroneRules.EscortDoorSpin * s.DoorSign);
+            if (NativeAccess.Finite(spin)) body.AddTorque(spin - body.angularVelocity, ForceMode.VelocityChange);
+        }
+        // The carried body waits the back-off distance short of the door, hovering, so the door has
+        // room to swing.
+        Vector3 away = pos - (body != null ? body.worldCenterOfMass : current.transform.position); away.y = 0f;
+        Vector3 want = away.magnitude < DroneRules.EscortDoorBackOff && away.magnitude > 1e-3f
+            ? away / away.magnitude * DroneRules.EscortSpeed : Vector3.zero;
+        want.y = DroneRules.EscortLift(corner.y + hover - pos.y);
+        Vector3 hold = Vector3.ClampMagnitude((want - rb.linearVelocity) * DroneRules.DampFactor(8f, dt), 0.6f);
+        if (NativeAccess.Finite(hold)) rb.AddForce(hold, ForceMode.VelocityChange);
+        return true;
+    }
+
     // ---------- path ----------
     private static void Plan(State s, Vector3 from, Vector3 to)
     {

@@ -33,6 +33,12 @@ public static class NativeAccess {
     private static readonly System.Reflection.MethodInfo SetNativeTarget = AccessTools.Method(typeof(ItemDrone),"NewRayHitPointLogic")!;
     private static readonly System.Reflection.MethodInfo SetNativeMagnet = AccessTools.Method(typeof(ItemDrone),"MagnetActiveToggleLogic")!;
     internal static readonly AccessTools.FieldRef<ItemAttributes, string> InstanceName = AccessTools.FieldRefAccess<ItemAttributes,string>("instanceName");
+    internal static readonly AccessTools.FieldRef<ItemAttributes, string> ItemName = AccessTools.FieldRefAccess<ItemAttributes,string>("itemName");
+    internal static readonly AccessTools.FieldRef<ItemAttributes, string> CachedItemName = AccessTools.FieldRefAccess<ItemAttributes,string>("cachedName");
+    internal static readonly AccessTools.FieldRef<ItemAttributes, string> ItemTag = AccessTools.FieldRefAccess<ItemAttributes,string>("itemTag");
+    internal static readonly AccessTools.FieldRef<ItemAttributes, string> PromptName = AccessTools.FieldRefAccess<ItemAttributes,string>("promptName");
+    internal static readonly AccessTools.FieldRef<PhysGrabHinge, bool> HingeBroken = AccessTools.FieldRefAccess<PhysGrabHinge,bool>("broken");
+    internal static readonly AccessTools.FieldRef<PhysGrabHinge, bool> HingeDead = AccessTools.FieldRefAccess<PhysGrabHinge,bool>("dead");
     internal static readonly AccessTools.FieldRef<StatsManager, SortedDictionary<string,Dictionary<string,int>>> Dictionaries = AccessTools.FieldRefAccess<StatsManager, SortedDictionary<string,Dictionary<string,int>>>("dictionaryOfDictionaries");
     internal static readonly AccessTools.FieldRef<StatsManager, Dictionary<string,int>> OwnedItems = AccessTools.FieldRefAccess<StatsManager, Dictionary<string,int>>("item");
     internal static readonly AccessTools.FieldRef<RoomVolumeCheck, bool> InExtractor = AccessTools.FieldRefAccess<RoomVolumeCheck, bool>("inExtractionPoint");

@@ -21,12 +21,14 @@ public sealed class Plugin : BaseUnityPlugin {
     internal static ManualLogSource Log = null!;
     public static ConfigEntry<float> LinkDistance = null!;
     public static ConfigEntry<float> SilencerFactor = null!;
+    public static ConfigEntry<float> AnchorStrength = null!;
     private Harmony? patches;
     private void Awake() {
         Log = Logger;
         // Only the host's values are used, since clients read the range through the director.
         LinkDistance = Config.Bind("Link", "MaximumDistance", 6f, "Host setting: connection range in metres (1-12). Cable fits attachment distance, then slowly reels cargo while one endpoint is grabbed. Existing values are preserved. No target teleporting.");
         SilencerFactor = Config.Bind("Silencer", "NoiseMultiplier", 0.08f, "Host setting: attached valuable/item/weapon/player/enemy emitted audio, in-game voice and investigation radius multiplier (0.01-0.35). Does not deafen the target or change damage, mass, price or durability.");
+        AnchorStrength = Config.Bind("Anchor", "Strength", 1f, "Host setting: Anchor drone hold, gyro and enemy slow strength (0.25-2.5); 1 halves an enemy's speed.");
         patches = new(Guid); patches.PatchAll(typeof(Plugin).Assembly);
         // The scene hook stays subscribed for the whole application, so the director is created
         // once and told about every scene load.

@@ -247,6 +247,12 @@ public static class SilencerTargets
         return enemy != null ? enemy : (UnityEngine.Component)itemCart;
     }
 
+    /// <summary>
+    /// Called on every scene change. Roots are resolved afresh on each call, so nothing is cached
+    /// here between scenes.
+    /// </summary>
+    public static void ClearCache() { }
+
     public static bool Same(UnityEngine.Component a, UnityEngine.Component b)
     {
         var root = Root(a);

@@ -4,8 +4,9 @@ using UnityEngine;
 
 namespace Lorrato.RepoUtilityDrones;
 
-public enum DroneKind { LinkA, LinkB, GhostValue, Silencer }
-public enum DroneTargetType { Physics, Player }
+public enum DroneKind { LinkA, LinkB, GhostValue, Silencer, Anchor, Escort }
+public enum DroneTargetType { Enemy, Physics, Player }
+public enum AnchorMode { Off, Braked, Gyro, Enemy }
 
 public sealed class UtilityDrone : MonoBehaviour, ITargetingCondition
 {
@@ -34,10 +35,14 @@ public sealed class UtilityDrone : MonoBehaviour, ITargetingCondition
     public PhysGrabObject Target => Drone ? NativeAccess.Target(Drone) : null;
     public PlayerAvatar PlayerTarget => Drone ? NativeAccess.PlayerTarget(Drone) : null;
     /// <summary>
-    /// Only a silencer can use a player as its attached object; every other kind uses its physics
-    /// target.
+    /// The attached physics object; none while the drone holds a player.
     /// </summary>
-    public Component AttachedObject => Kind != DroneKind.Silencer || !PlayerTarget ? Target : PlayerTarget;
+    public PhysGrabObject CargoTarget => AttachedObject as PhysGrabObject;
+    /// <summary>
+    /// Only the kinds DroneRules.PlayerTarget names can use a player as their attached object; every
+    /// other kind uses its physics target.
+    /// </summary>
+    public Component AttachedObject => !DroneRules.PlayerTarget(Kind) || !PlayerTarget ? Target : PlayerTarget;
 
     public Vector3 Anchor
     {
@@ -68,6 +73,9 @@ public sealed class UtilityDrone : MonoBehaviour, ITargetingCondition
     {
         if (target == null || target == gameObject)
             return false;
+        // Every kind that may hold a player accepts a live one.
+        if (DroneRules.PlayerTarget(Kind) && (target.GetComponent<PlayerAvatar>() ?? target.GetComponentInParent<PlayerTumble>()?.playerAvatar) is { } person && person)
+            return !NativeAccess.PlayerDisabled(person);
         if (Kind == DroneKind.Silencer)
         {
             // Silencers accept live players, spawned enemies with a PhysGrabObject, and any
@@ -80,9 +88,9 @@ public sealed class UtilityDrone : MonoBehaviour, ITargetingCondition
         }
         if (target.GetComponent<Rigidbody>() == null || target.GetComponent<PhysGrabObject>() == null)
             return false;
-        if (DroneRules.Link(Kind))
+        if (DroneRules.Link(Kind) || Kind == DroneKind.Anchor)
         {
-            // Link drones refuse other drones, players, death heads and equipped items; enemies
+            // Link and Anchor drones refuse other drones, players, death heads and equipped items; enemies
             // qualify only when spawned and only through their EnemyRigidbody.
             if (target.GetComponent<ItemDrone>() || target.GetComponentInParent<PlayerTumble>() || target.GetComponentInParent<PlayerAvatar>() || target.GetComponent<PlayerDeathHead>() ||
                 target.GetComponent<ItemEquippable>() is { } equip && equip.IsEquipped()) { return false; }

@@ -183,6 +183,46 @@ namespace Lorrato.RepoUtilityDrones
             return target.grabbed || target.playerGrabbing.Count > 0 || (area != null && area.listOfAllGrabbers.Count > 0);
         }
 
+        /// <summary>
+        /// Host-only physics step; clients mirror the host's mode through ReceiveMode. The order
+        /// decides the mode: no owner, target or a kinematic body is Off; an enemy gets drag and
+        /// drain; a held target gets the gyro; a live hinge is braced; a supported target is braked
+        /// to its support; anything else is Off.
+        /// </summary>
+        private void FixedUpdate()
+        {
+            if (!NativeAccess.Host) return;
+            CollectOwners(); RefreshTargetMetadata();
+            if (owners.Count == 0 || Target == null || Target.rb == null) { Off(owners.Count == 0 ? "no attached anchor" : "no target"); return; }
+            if (Target.rb.isKinematic) { Off("kinematic"); return; }
+            float strength = DroneDirector.Instance != null ? DroneDirector.Instance.AnchorFactor : 1f;
+            if (breakawayCooldown > 0f) breakawayCooldown -= Time.fixedDeltaTime;
+            if (enemy != null) { ReleaseBrake(); ApplyEnemyDrag(strength); DrainEnemy(strength); Mode = AnchorMode.Enemy; OffReason = ""; return; }
+            if (Held(Target, grabArea)) { ReleaseBrake(); ApplyCarryGyro(strength); Mode = AnchorMode.Gyro; OffReason = ""; return; }
+            bool hinged = hinge != null && !NativeAccess.HingeBroken(hinge) && !NativeAccess.HingeDead(hinge) && hinge.GetComponent<HingeJoint>() != null;
+            Rigidbody support = null;
+            if (!hinged && !IsSupported(Target, out support)) { Off("unsupported"); return; }
+            if (Joint != null)
+            {
+                // The hold point follows a support body; on static ground it is LockedPosition.
+                var hold = boundSupport != null ? boundSupport.transform.TransformPoint(connectedAnchorLocal) : LockedPosition;
+                float pulled = Vector3.Distance(Target.rb.worldCenterOfMass, hold);
+                // Pulled more than 0.6 m from the hold, the brake lets go and waits one second before
+                // it may brake again.
+                if (pulled > .6f)
+                {
+                    LastBreakaway = "pulled " + pulled.ToString("0.00") + " m from the lock";
+                    breakawayCooldown = 1f; Off("breakaway"); return;
+                }
+                // The brake is kept while the support stays the same, and rebuilt when it changes.
+                if (support == boundSupport && bracedHinge == hinged) { Mode = AnchorMode.Braked; OffReason = ""; return; }
+                ReleaseBrake();
+            }
+            if (breakawayCooldown > 0f) { Off("breakaway cooldown"); return; }
+            EngageBrake(strength, hinged, support); OffReason = "";
+        }
+        private void Off(string reason) { ReleaseBrake(); Mode = AnchorMode.Off; OffReason = reason; }
+
         private void LateUpdate()
         {
             var mode = NativeAccess.Host ? Mode : remoteMode;
