@@ -485,10 +485,11 @@ namespace UnityEngine
             }
             if (t.IsGenericType && t.Assembly == core && value is System.Collections.IEnumerable items && t.GetConstructor(Type.EmptyTypes) != null)
             {
+                var add = t.GetMethod("Add", t.GetGenericArguments());
+                if (add == null) return value;
                 var n = Activator.CreateInstance(t); map[value] = n;
                 if (n is System.Collections.IDictionary d) foreach (System.Collections.DictionaryEntry e in (System.Collections.IDictionary)value) d[Copy(e.Key, all, map)] = Copy(e.Value, all, map);
-                else if (t.GetMethod("Add", t.GetGenericArguments()) is MethodInfo add) foreach (var item in items) add.Invoke(n, new[] { Copy(item, all, map) });
-                else return value;
+                else foreach (var item in items) add.Invoke(n, new[] { Copy(item, all, map) });
                 return n;
             }
             if (t.IsValueType)

@@ -28,7 +28,6 @@ namespace UnityEngine
             w = width; h = height; format = textureFormat;
             pixels = new Color[width * height];
         }
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public override int width => w;
         public override int height => h;
 
@@ -39,9 +38,7 @@ namespace UnityEngine
             if (colors == null || colors.Length != p.Length) throw new ArgumentException("SetPixels: array size does not match the texture size");
             Array.Copy(colors, p, p.Length);
         }
-        public void SetPixel(int x, int y, Color color) { var p = Readable; p[Wrap(y, height) * width + Wrap(x, width)] = color; }
         public Color GetPixel(int x, int y) { var p = Readable; return p[Wrap(y, height) * width + Wrap(x, width)]; }
-        public Color[] GetPixels() => (Color[])Readable.Clone();
         static int Wrap(int v, int n) => ((v % n) + n) % n;
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { _ = Readable; if (makeNoLongerReadable) pixels = null; }
     }
@@ -159,6 +156,5 @@ namespace UnityEngine
             startedAt = Time.now;
         }
         public void Stop() => startedAt = -1;
-        public void PlayOneShot(AudioClip clip, float volumeScale) { if (!isActiveAndEnabled) Debug.LogWarning("Can not play a disabled audio source"); }
     }
 }

@@ -59,6 +59,15 @@ public partial class ItemDrone : MonoBehaviour
         }
     }
 
+    // The magnet holds the drone on its hit point, so an attached drone rides along with its target.
+    private void FixedUpdate()
+    {
+        if (!magnetActive || magnetTarget == null || physGrabObject == null || physGrabObject.rb == null) return;
+        physGrabObject.rb.transform.position = magnetTarget.TransformPoint(rayHitPosition);
+        Rigidbody carrier = magnetTarget.GetComponentInParent<Rigidbody>();
+        physGrabObject.rb.linearVelocity = carrier != null ? carrier.linearVelocity : Vector3.zero;
+    }
+
     private void Update()
     {
         FollowToggle();
