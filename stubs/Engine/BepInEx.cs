@@ -131,13 +131,6 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        /// <summary>Re-reads the file into the bound entries.</summary>
-        public void Reload()
-        {
-            Read();
-            foreach (var e in entries) if (raw.TryGetValue(e.Key, out var text) && TryParse(text, e.Value.SettingType, out var parsed)) e.Value.Boxed = parsed;
-        }
-
         void Read()
         {
             raw.Clear();
@@ -199,7 +192,5 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
-        public void LogMessage(object data) => Write("Message", data);
     }
 }

@@ -53,7 +53,6 @@ namespace UnityEngine
         internal static double now;
         public static float time => (float)now;
         public static float unscaledTime => (float)now;
-        public static float fixedTime => (float)now;
         public static float deltaTime => fixedDeltaTime;
         public static float fixedDeltaTime => 0.02f;
         public static int frameCount { get; private set; }

@@ -37,7 +37,6 @@ namespace Photon.Realtime
         internal Player(Room room, int actorNumber) { this.room = room; ActorNumber = actorNumber; }
         public int ActorNumber { get; }
         public bool IsMasterClient => room.MasterClientId == ActorNumber;
-        public bool IsLocal => Photon.Pun.PhotonNetwork.LocalPlayer == this;
         public override string ToString() => "#" + ActorNumber;
     }
 
@@ -117,7 +116,6 @@ namespace Photon.Pun
         public readonly Player Sender;
         public readonly PhotonView photonView;
         public PhotonMessageInfo(Player player, int timestamp, PhotonView view) { Sender = player; timeInt = timestamp; photonView = view; }
-        public double SentServerTime => (uint)timeInt / 1000.0;
     }
 
     public class PhotonView : UnityEngine.MonoBehaviour

@@ -22,7 +22,6 @@ namespace UnityEngine
         Color[] pixels;
         readonly int w, h;
         public TextureFormat format { get; }
-        public bool isReadable => pixels != null;
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             w = width; h = height; format = textureFormat;
@@ -125,7 +124,6 @@ namespace UnityEngine
             if (index < 0 || index >= points.Length) { Debug.LogError("LineRenderer.SetPosition index out of bounds!"); return; }
             points[index] = position;
         }
-        public Vector3 GetPosition(int index) => index >= 0 && index < points.Length ? points[index] : Vector3.zero;
         public bool loop { get; set; }
         public bool useWorldSpace { get; set; } = true;
         public float startWidth { get; set; } = 1f;

@@ -66,7 +66,6 @@ public partial class PhysGrabHinge : MonoBehaviour
     private Vector3 hingePoint;
 
     /// <summary>Host-side: the door is torn off its hinge and moves freely.</summary>
-    public void HingeBreak() => broken = true;
 
     private void Awake()
     {

@@ -12,8 +12,6 @@ public partial class EnemyParent : MonoBehaviour
 
     /// <summary>Host-side: brings the enemy into the level.</summary>
     public void Spawn() { Spawned = true; if (Enemy != null) Enemy.gameObject.SetActive(true); }
-    /// <summary>Host-side: takes the enemy out of the level.</summary>
-    public void Despawn() { Spawned = false; if (Enemy != null) Enemy.gameObject.SetActive(false); }
 }
 
 public partial class Enemy : MonoBehaviour

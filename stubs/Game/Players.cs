@@ -19,14 +19,6 @@ public partial class PlayerAvatar : MonoBehaviour
     /// <summary>Host-side: the player dies (disabled) or is revived.</summary>
     public void DisabledSet(bool disabled) => isDisabled = disabled;
 
-    /// <summary>Host-side: the player falls into tumble (its tumble body turns dynamic) or stands up.</summary>
-    public void TumbleSet(bool tumbling)
-    {
-        isTumbling = tumbling;
-        Rigidbody body = tumble != null ? tumble.GetComponent<Rigidbody>() : null;
-        if (body != null) body.isKinematic = !tumbling;
-    }
-
     private void Update()
     {
         if (enemyVisionFreezeTimer > 0f) enemyVisionFreezeTimer = Mathf.Max(0f, enemyVisionFreezeTimer - Time.deltaTime);
