@@ -65,8 +65,6 @@ public partial class PhysGrabHinge : MonoBehaviour
     private Rigidbody rb;
     private Vector3 hingePoint;
 
-    /// <summary>Host-side: the door is torn off its hinge and moves freely.</summary>
-
     private void Awake()
     {
         joint = GetComponent<HingeJoint>();
