@@ -13,7 +13,7 @@ public class LinkTests
     static DroneDirector Director => DroneDirector.Instance!;
 
     // Link A on x and Link B on y, named as owned instances already bound to one new token; then 0.2 s.
-    static (UtilityDrone, UtilityDrone) Pair(Component x, Component y)
+    internal static (UtilityDrone, UtilityDrone) Pair(Component x, Component y)
     {
         int token = DroneRules.NextToken(PairStore.Data!);
         var drones = new[] { (DroneKind.LinkA, x, DroneRules.LinkAName), (DroneKind.LinkB, y, DroneRules.LinkBName) }.Select(p =>
