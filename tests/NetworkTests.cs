@@ -16,7 +16,7 @@ public class NetworkTests
     static DroneDirector Director => DroneDirector.Instance!;
     static readonly NetworkedEvent StateEvent = (NetworkedEvent)typeof(DroneNetwork).GetField("state", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
 
-    static readonly AccessTools.FieldRef<ItemDrone, Transform> Magnet = AccessTools.FieldRefAccess<ItemDrone, Transform>("magnetTarget");
+    static readonly AccessTools.FieldRef<ItemDrone, Transform> MagnetTransform = AccessTools.FieldRefAccess<ItemDrone, Transform>("magnetTarget");
 
     static DroneSnapshot? last;
     static void Last(EventData data) { if (data.Code == StateEvent.EventCode) last = JsonConvert.DeserializeObject<DroneSnapshot>((string)((object[])data.CustomData)[1]); }
@@ -36,7 +36,7 @@ public class NetworkTests
             GameManager.instance.gameMode = 1; PhotonNetwork.CreateRoom(3);
             EngineLoop.RunFor(1f);
             int token = a.PairToken;
-            var host = drones.Select(d => (d.AttachedObject, Magnet(d.Drone), d.Anchor, d.Drone.currentState, d.PairToken)).ToArray();
+            var host = drones.Select(d => (d.AttachedObject, MagnetTransform(d.Drone), d.Anchor, d.Drone.currentState, d.PairToken)).ToArray();
             var link = Director.Links[token];
             Vector3 hostA = link.WorldA, hostB = link.WorldB;
             Assert.NotNull(link.Joint);
@@ -56,7 +56,7 @@ public class NetworkTests
             {
                 var d = drones[i]; var sent = last!.Drones.Single(s => s.Drone == d.Id);
                 Assert.True(d.Attached);
-                Assert.Equal(host[i], (d.AttachedObject, Magnet(d.Drone), d.Anchor, d.Drone.currentState, d.PairToken));
+                Assert.Equal(host[i], (d.AttachedObject, MagnetTransform(d.Drone), d.Anchor, d.Drone.currentState, d.PairToken));
                 Assert.Equal(sent.Battery, d.Battery.batteryLife);
             }
             link = Director.Links[token];
