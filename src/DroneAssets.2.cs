@@ -11,7 +11,7 @@ namespace Lorrato.RepoUtilityDrones;
 // Mirror the catalog immediately before the native value and shop passes.
 [HarmonyPatch(typeof(StatsManager), nameof(StatsManager.LoadItemsFromFolder))]
 internal static class NativeCatalogReady
-{ private static void Postfix() => DroneAssets.TryRegister(); }
+{ private static void Postfix() { try { DroneAssets.TryRegister(); } catch (Exception error) { Plugin.Log.LogError("Drone registration failed: " + error); } } }
 
 /// <summary>
 /// Registration is retried from several catalog entry points because any of them may run first;
@@ -19,15 +19,15 @@ internal static class NativeCatalogReady
 /// </summary>
 [HarmonyPatch(typeof(ItemManager), nameof(ItemManager.ItemsInitialize))]
 internal static class TruckCatalogReady
-{ private static void Prefix() => DroneAssets.TryRegister(); }
+{ private static void Prefix() { try { DroneAssets.TryRegister(); } catch (Exception error) { Plugin.Log.LogError("Drone registration failed: " + error); } } }
 
 [HarmonyPatch(typeof(ShopManager), nameof(ShopManager.GetAllItemsFromStatsManager))]
 internal static class ShopCatalogReady
-{ private static void Prefix() => DroneAssets.TryRegister(); }
+{ private static void Prefix() { try { DroneAssets.TryRegister(); } catch (Exception error) { Plugin.Log.LogError("Drone registration failed: " + error); } } }
 
 [HarmonyPatch(typeof(ItemManager), nameof(ItemManager.GetPurchasedItems))]
 internal static class OwnedCatalogReady
-{ private static void Prefix() => DroneAssets.TryRegister(); }
+{ private static void Prefix() { try { DroneAssets.TryRegister(); } catch (Exception error) { Plugin.Log.LogError("Drone registration failed: " + error); } } }
 
 public static class DroneAssets
 {
@@ -158,11 +158,12 @@ public static class DroneAssets
         attributes.icon = null;
         var behaviour = prefab.AddComponent<UtilityDrone>(); behaviour.Kind = kind;
         var stats = PreserveExistingStats(item.name);
-        PrefabRef registered;
+        PrefabRef registered = null;
         // The finally block restores the stats even when RegisterItem throws.
         try { registered = Items.RegisterItem(attributes); }
-        finally { foreach (var restore in stats) restore(); }
-        // A null result throws; Update logs it and delays the next retry by 10 seconds.
+        finally { foreach (var restore in stats) restore(); if (registered is null) { UnityEngine.Object.Destroy(prefab); UnityEngine.Object.Destroy(item); } }
+        // A failed registration destroys its clones; a null result throws and the caller logs it,
+        // and a throw in Update delays its next retry by 10 seconds.
         if (registered is null) throw new InvalidOperationException("Cannot register " + prefab.name);
         item.prefab = registered; Registered.Add(kind, item);
         Plugin.Log.LogInfo($"Registered {item.itemName}; shop stock={item.maxAmountInShop}");

@@ -141,7 +141,7 @@ namespace Lorrato.RepoUtilityDrones
    // if registration throws.
    var undo=PreserveExistingStats(item.name); PrefabRef modded=null;
    try { modded=REPOLib.Modules.Items.RegisterItem(attrs); }
-   finally { foreach(var restore in undo)restore(); }
+   finally { foreach(var restore in undo)restore(); if(modded==null){UnityEngine.Object.Destroy(prefab);UnityEngine.Object.Destroy(item);} }
    // The stats undo has already run by this point, so throwing leaves the stats as they were.
    if(modded==null)throw new InvalidOperationException("Cannot register "+prefab.name);
    item.prefab=modded; Registered[kind]=item; Templates[kind]=prefab; SyncPrefabPools(item,prefab);

@@ -393,7 +393,7 @@ namespace Lorrato.RepoUtilityDrones
         /// TryRegister is reached from several catalog entry points, whichever runs first, so it
         /// must tolerate repeated calls.
         /// </summary>
-        private static void Postfix() => DroneAssets.TryRegister();
+        private static void Postfix() { try { DroneAssets.TryRegister(); } catch (Exception exception) { Plugin.Log.LogError("Drone registration failed: " + exception); } }
     }
     [HarmonyPatch]
     internal static class TruckCatalogReady
@@ -403,17 +403,17 @@ namespace Lorrato.RepoUtilityDrones
             // Patches every declared overload named ItemsInitialize.
             return AccessTools.GetDeclaredMethods(typeof(ItemManager)).Where(m => m.Name == "ItemsInitialize");
         }
-        private static void Prefix() => DroneAssets.TryRegister();
+        private static void Prefix() { try { DroneAssets.TryRegister(); } catch (Exception exception) { Plugin.Log.LogError("Drone registration failed: " + exception); } }
     }
     [HarmonyPatch(typeof(ShopManager), "GetAllItemsFromStatsManager")]
     internal static class ShopCatalogReady
     {
-        private static void Prefix() => DroneAssets.TryRegister();
+        private static void Prefix() { try { DroneAssets.TryRegister(); } catch (Exception exception) { Plugin.Log.LogError("Drone registration failed: " + exception); } }
     }
     [HarmonyPatch(typeof(ItemManager), "GetPurchasedItems")]
     internal static class OwnedCatalogReady
     {
-        private static void Prefix() => DroneAssets.TryRegister();
+        private static void Prefix() { try { DroneAssets.TryRegister(); } catch (Exception exception) { Plugin.Log.LogError("Drone registration failed: " + exception); } }
     }
     /// <summary>Reapplies drone localization after item attributes refresh or set up.</summary>
     [HarmonyPatch]

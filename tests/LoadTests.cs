@@ -56,6 +56,14 @@ public class LoadTests
         var kits = ShopManager.instance.shopItems.Where(i => i.name.StartsWith("Item Utility")).ToDictionary(i => i.name, i => (int)i.value.valueMax);
         Assert.Equal(new Dictionary<string, int> { ["Item Utility Link A"] = 3000, ["Item Utility GhostValue"] = 2000,
             ["Item Utility Silencer"] = 2500, ["Item Utility Anchor"] = 3200, ["Item Utility Escort"] = 6000 }, kits);
+        // A template gone missing is cloned again; when that registration fails, it is logged and the shop still fills.
+        DroneAssets.Templates.Remove(DroneKind.Escort, out var escort);
+        ShopManager.instance.shopItems.Clear();
+        var console = Console.Out; var log = new System.IO.StringWriter();
+        try { Console.SetOut(log); ShopManager.instance.GetAllItemsFromStatsManager(); }
+        finally { Console.SetOut(console); DroneAssets.Templates[DroneKind.Escort] = escort!; }
+        Assert.Contains("Drone registration failed", log.ToString());
+        Assert.Equal(5, ShopManager.instance.shopItems.Count(i => i.name.StartsWith("Item Utility")));
         Host.Level(GameHost.ShopLevel);
         Assert.Equal(templates, DroneAssets.Templates.Values.ToList());
         Assert.All(templates, t => Assert.True(t != null));
