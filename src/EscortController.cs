@@ -154,8 +154,8 @@ public static partial class EscortController
         Vector3 horiz = s.Goal - pos; horiz.y = 0f;
         // Arrival is within 0.9 horizontally, with the centre within 2.5 of the hover height. For
         // a goal at y = 0 that is a cargo centre between -1.8 and 3.2.
-        if (horiz.magnitude <= 0.9f &&
-            Mathf.Abs(s.Goal.y + 0.7f - pos.y) < 2.5f)
+        if (horiz.magnitude <= DroneRules.EscortArrive &&
+            Mathf.Abs(s.Goal.y + DroneRules.EscortHover - pos.y) < 2.5f)
         {
             // Removes 80% of the cargo's velocity so it does not drift off once released.
             rb.AddForce(-rb.linearVelocity * 0.8f, ForceMode.VelocityChange);
@@ -175,17 +175,17 @@ public static partial class EscortController
         cargo.OverrideZeroGravity(0.1f);
         cargo.OverrideAngularDrag(4f, 0.1f);
         // Working a door counts as progress and replaces flying for this step.
-        if (OpenDoor(s, rb, pos, dt, 0.7f))
+        if (OpenDoor(s, rb, pos, dt, DroneRules.EscortHover))
         {
             s.Stuck = 0f;
             s.LastProgress = pos;
             return;
         }
         // Hover is 0.7 plus Climb (capped at 1.2), so a stalled cargo rises to at most 1.9.
-        Fly(rb, s, pos, 1.6f, 0.7f + s.Climb, dt);
+        Fly(rb, s, pos, DroneRules.EscortSpeed, DroneRules.EscortHover + s.Climb, dt);
         Progress(s, pos, dt);
         // A given-up escort stays attached and waits for a player grab.
-        if (s.StuckTotal > 12f) s.Phase = Phase.GaveUp;
+        if (s.StuckTotal > DroneRules.EscortGiveUpTime) s.Phase = Phase.GaveUp;
     }
 
     private static void StepReturn(State s, float dt)
@@ -197,12 +197,12 @@ public static partial class EscortController
         // Finish switches the drone off if the owner is gone or disabled, the body is missing, or
         // 40 s have passed.
         if (owner == null || NativeAccess.PlayerDisabled(owner) || rb == null ||
-            s.ReturnTime > 40f)
+            s.ReturnTime > DroneRules.EscortReturnTimeout)
         { Finish(s); return; }
 
         Vector3 pos = rb.worldCenterOfMass;
         Vector3 vision = owner.PlayerVisionTarget.VisionTransform.position;
-        if (Vector3.Distance(pos, vision) <= 2.5f) { Finish(s); return; }
+        if (Vector3.Distance(pos, vision) <= DroneRules.EscortOwnerReach) { Finish(s); return; }
 
         // No HasGoal check here: NextPath was zeroed on arrival, so the first return step plans at
         // once.
@@ -222,7 +222,7 @@ public static partial class EscortController
         }
         else
         {
-            Fly(rb, s, pos, 3f, 1.5f + s.Climb, dt);
+            Fly(rb, s, pos, DroneRules.EscortReturnSpeed, 1.5f + s.Climb, dt);
             Progress(s, pos, dt);
         }
     }
@@ -370,7 +370,7 @@ public static partial class EscortController
         Vector3 target = s.Corners[Mathf.Min(s.Corner, s.Corners.Count - 1)];
         Vector3 horiz = target - pos; horiz.y = 0f;
         // Corners within 0.6 horizontally are skipped, but never past the last one.
-        while (horiz.magnitude < 0.6f && s.Corner < s.Corners.Count - 1)
+        while (horiz.magnitude < DroneRules.EscortCornerReach && s.Corner < s.Corners.Count - 1)
         {
             s.Corner++;
             target = s.Corners[s.Corner];
@@ -411,11 +411,11 @@ public static partial class EscortController
         if (s.Stuck > 1f) s.StuckTotal += dt;
         // After 0.6 s stalled, Climb rises 0.8 per second; otherwise it decays 0.2 per second.
         s.Climb = s.Stuck > 0.6f
-            ? Mathf.Min(1.2f, s.Climb + 0.8f * dt)
+            ? Mathf.Min(DroneRules.EscortClimbMax, s.Climb + DroneRules.EscortClimbRate * dt)
             : Mathf.Max(0f, s.Climb - 0.2f * dt);
         // Every 3 s of stall forces a replan. Because Stuck restarts, only about 2 s of each 3 s
         // counts, so the 12 s limit takes about 18 s of continuous stall.
-        if (s.Stuck > 3f) { s.Stuck = 0f; s.NextPath = 0f; }
+        if (s.Stuck > DroneRules.EscortStuckTime) { s.Stuck = 0f; s.NextPath = 0f; }
     }
 
     // ---------- goal ----------

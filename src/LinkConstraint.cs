@@ -146,7 +146,7 @@ namespace Lorrato.RepoUtilityDrones
             var relative = loose.linearVelocity - held.linearVelocity;
             // The part of the relative velocity along the cable is removed, so only sideways swing
             // is damped. The change is capped at 1 m/s per step.
-            var damping = Vector3.ClampMagnitude(-(relative - direction * Vector3.Dot(relative, direction)) * DroneRules.DampFactor(4f, Time.fixedDeltaTime), 1f);
+            var damping = Vector3.ClampMagnitude(-(relative - direction * Vector3.Dot(relative, direction)) * DroneRules.DampFactor(DroneRules.ReelSwingDamp, Time.fixedDeltaTime), 1f);
             if (NativeAccess.Finite(damping)) loose.AddForce(damping, ForceMode.VelocityChange);
         }
 

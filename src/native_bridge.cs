@@ -300,7 +300,7 @@ namespace Lorrato.RepoUtilityDrones
                 // Only raises the freeze timer, so a longer freeze set elsewhere is not shortened.
                 if (FreezeTimer(player) < Hold) player.EnemyVisionFreezeTimerSet(Hold);
                 // Drains once per Apply call for each attached cloak drone.
-                drone.Battery.Drain(1f);
+                drone.Battery.Drain(DroneRules.GhostPlayerDrain);
             }
         }
     }
