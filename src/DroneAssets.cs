@@ -38,13 +38,13 @@ namespace Lorrato.RepoUtilityDrones
    var candidates=StatsManager.instance.itemDictionary.Values.Concat(REPOLib.Modules.Items.AllItems).Distinct().Select(i=>(Item:i,Prefab:SafeGetNativeDronePrefab(i))).Where(x=>x.Item!=null && x.Prefab!=null && x.Prefab.GetComponent<ItemDrone>()!=null && x.Prefab.GetComponent<UtilityDrone>()==null).OrderBy(x=>x.Item.name,StringComparer.Ordinal).ToArray();
    // Prefer a zero-gravity drone, else the first by ordinal name. The sort makes the choice the
    // same on every run.
-   Item zero=candidates.FirstOrDefault(x=>x.Prefab.GetComponent<ItemDroneZeroGravity>()!=null).Item ?? candidates.FirstOrDefault().Item;
-   if(zero==null){Status="Native drone unavailable; catalog count="+REPOLib.Modules.Items.AllItems.Count;return false;}
+   Item source=candidates.FirstOrDefault(x=>x.Prefab.GetComponent<ItemDroneZeroGravity>()!=null).Item ?? candidates.FirstOrDefault().Item;
+   if(source==null){Status="Native drone unavailable; catalog count="+REPOLib.Modules.Items.AllItems.Count;return false;}
    // DontDestroyOnLoad keeps the templates alive across scene loads, and TryRegister reuses them.
    if(holder==null){holder=new GameObject("Utility Drone dormant templates").transform;holder.gameObject.SetActive(false);UnityEngine.Object.DontDestroyOnLoad(holder.gameObject);}
    // Only kinds that are missing, or whose template was destroyed, are cloned again. Intact
    // templates are kept.
-   foreach(DroneKind kind in Enum.GetValues(typeof(DroneKind))) if(!Registered.ContainsKey(kind) || !Templates.TryGetValue(kind,out GameObject template) || template==null) Register(zero,kind);
+   foreach(DroneKind kind in Enum.GetValues(typeof(DroneKind))) if(!Registered.ContainsKey(kind) || !Templates.TryGetValue(kind,out GameObject template) || template==null) Register(source,kind);
    return BindCurrentCatalog();
   }
   static void SyncPrefabPools(Item item,GameObject template){

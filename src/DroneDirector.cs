@@ -77,7 +77,7 @@ public sealed class DroneDirector : MonoBehaviour
     {
         Instance = this;
         gameObject.AddComponent<SilencerFrameRestore>();
-        gameObject.AddComponent<BalanceFrameRestore>();
+        gameObject.AddComponent<AnchorFrameRestore>();
         Plugin.Log.LogInfo("Utility Drone native-scene director created.");
     }
 

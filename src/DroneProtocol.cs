@@ -116,7 +116,7 @@ namespace Lorrato.RepoUtilityDrones {
         /// Clamps to 1..12, the range DroneProtocol accepts for MaxDistance. Non-finite input gives
         /// 6.
         /// </summary>
-        public static float Distance(float maximum) { return Finite(maximum) ? Math.Max(1f, Math.Min(EscortGiveUpTime, maximum)) : 6f; }
+        public static float Distance(float maximum) { return Finite(maximum) ? Math.Max(1f, Math.Min(12f, maximum)) : 6f; }
         /// <summary>
         /// Prices: 3000 for a link, 3200 for Anchor, 6000 for Escort, 2000 for GhostValue and 2500
         /// for any other kind.
@@ -135,7 +135,7 @@ namespace Lorrato.RepoUtilityDrones {
         // Lower is better: a cart always wins, then the nearer partner.
         public static float PartnerScore(float distance, bool cart) { return (Finite(distance) ? distance : float.MaxValue) - (cart ? 100f : 0f); }
         // Vertical speed toward the owner's chest height, clamped to the reel speed.
-        public static float EscortLift(float heightError) { return Finite(heightError) ? Math.Max(-ReelSpeed, Math.Min(ReelSpeed, heightError * EscortOwnerReach)) : 0f; }
+        public static float EscortLift(float heightError) { return Finite(heightError) ? Math.Max(-ReelSpeed, Math.Min(ReelSpeed, heightError * 2.5f)) : 0f; }
         public static bool PlayerTarget(DroneKind kind) { return kind == DroneKind.Silencer || kind == DroneKind.GhostValue; }
         /// <summary>
         /// The multiplier is 1 - .5 * strength, held to .25...85. Strength 1 halves speed, .25

@@ -20,13 +20,13 @@ namespace Lorrato.RepoUtilityDrones {
                     // up.
                     float u = (x - (S - 1) / 2f) / (S / 2f), v = (y - (S - 1) / 2f) / (S / 2f), alpha;
                     if (DroneRules.Link(kind)) {
-                        bool top = Mathf.Abs(new Vector2(u + .25f, v).magnitude - .26f) < .06f;
-                        bool left = Mathf.Abs(new Vector2(u - .25f, v).magnitude - .26f) < .06f;
+                        bool ringLeft = Mathf.Abs(new Vector2(u + .25f, v).magnitude - .26f) < .06f;
+                        bool ringRight = Mathf.Abs(new Vector2(u - .25f, v).magnitude - .26f) < .06f;
                         bool middle = Mathf.Abs(v) < .04f && Mathf.Abs(u) < .25f;
                         // LinkA gets one bar below the rings and LinkB two short bars, which tells
                         // the pair apart.
-                        bool mine = Mathf.Abs(v + .62f) < .04f && (kind == DroneKind.LinkA ? Mathf.Abs(u) < .13f : Mathf.Abs(Mathf.Abs(u) - .16f) < .08f);
-                        alpha = top || left || middle || mine ? 1f : 0f;
+                        bool bars = Mathf.Abs(v + .62f) < .04f && (kind == DroneKind.LinkA ? Mathf.Abs(u) < .13f : Mathf.Abs(Mathf.Abs(u) - .16f) < .08f);
+                        alpha = ringLeft || ringRight || middle || bars ? 1f : 0f;
                     } else if (kind == DroneKind.GhostValue) {
                         alpha = Mathf.Abs(u) + Mathf.Abs(v) < .62f && Mathf.Abs(u) + Mathf.Abs(v) > .49f ||
                                 Mathf.Abs(u + v) < .055f && Mathf.Abs(u) < .52f ? 1f : 0f;

@@ -121,8 +121,8 @@ namespace Lorrato.RepoUtilityDrones
             if (strainTime > 0.75f) { ReleaseJoint(); safetyReleased = true; return; }
             var firstHeld = Held(targetA, grabAreaA);
             // True when exactly one end is held.
-            var heldTransfer = firstHeld != Held(targetB, grabAreaB);
-            var reeled = DroneRules.ReelLength(limit, distanceNow, Time.fixedDeltaTime, heldTransfer, enemyA != null || enemyB != null);
+            var oneHeld = firstHeld != Held(targetB, grabAreaB);
+            var reeled = DroneRules.ReelLength(limit, distanceNow, Time.fixedDeltaTime, oneHeld, enemyA != null || enemyB != null);
             // Reeling only ever shortens the limit. A longer cable needs a fresh bind.
             if (reeled < limit)
             {
@@ -182,10 +182,10 @@ namespace Lorrato.RepoUtilityDrones
             if (inverseMass <= 1e-6f || !DroneRules.Finite(inverseMass)) return;
             // Dividing by the summed inverse mass caps the closing velocity change at 2 m/s. The
             // impulse on a points along the axis toward b, and b gets the opposite.
-            var acceleration = Mathf.Min(violation, 2f) / inverseMass;
-            if (!DroneRules.Finite(acceleration)) return;
-            if (!a.isKinematic) a.AddForce(axis * acceleration, ForceMode.Impulse);
-            if (!b.isKinematic) b.AddForce(-axis * acceleration, ForceMode.Impulse);
+            var impulse = Mathf.Min(violation, 2f) / inverseMass;
+            if (!DroneRules.Finite(impulse)) return;
+            if (!a.isKinematic) a.AddForce(axis * impulse, ForceMode.Impulse);
+            if (!b.isKinematic) b.AddForce(-axis * impulse, ForceMode.Impulse);
         }
 
         private void LateUpdate()

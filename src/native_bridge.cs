@@ -242,10 +242,10 @@ namespace Lorrato.RepoUtilityDrones
             if (!NativeAccess.Finite(c0) || !DroneRules.Finite(y)) { ring.enabled = false; return; }
             ring.enabled = true;
             // Color encodes the mode: blue for braked, teal for gyro, orange for the rest.
-            Color brandGreen = mode == AnchorMode.Braked
+            Color tint = mode == AnchorMode.Braked
                 ? new Color(.22f, .82f, 1f, .88f)
                 : mode == AnchorMode.Gyro ? new Color(.45f, .96f, .82f, .68f) : new Color(1, .46f, .22f, .86f);
-            ring.startColor = ring.endColor = brandGreen;
+            ring.startColor = ring.endColor = tint;
             for (int i = 0; i < ringOffsets.Length; i++)
                 ring.SetPosition(i, new Vector3(c0.x + ringOffsets[i].x * cachedRadius, y, c0.z + ringOffsets[i].z * cachedRadius));
         }
@@ -356,7 +356,7 @@ namespace Lorrato.RepoUtilityDrones
     /// writes agent speed.
     /// </summary>
     [DefaultExecutionOrder(-10000)]
-    public sealed class BalanceFrameRestore : MonoBehaviour
+    public sealed class AnchorFrameRestore : MonoBehaviour
     {
         private void Update() { AnchorEnemySlow.BeginFrame(); }
         private void OnDisable() { AnchorEnemySlow.Clear(); }
