@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using Photon.Pun;
 using UnityEngine;
 using static Lorrato.RepoUtilityDrones.DroneRules;
 

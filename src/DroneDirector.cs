@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Logging;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;

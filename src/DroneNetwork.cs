@@ -1,12 +1,7 @@
-using System;
 using ExitGames.Client.Photon;
 using Newtonsoft.Json;
 using Photon.Pun;
 using REPOLib.Modules;
-using UnityEngine;
-using Collider = UnityEngine.Collider;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace Lorrato.RepoUtilityDrones {
     public static class DroneNetwork {

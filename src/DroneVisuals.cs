@@ -1,7 +1,4 @@
 using UnityEngine;
-using Collider = UnityEngine.Collider;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace Lorrato.RepoUtilityDrones {
     public static class DroneVisuals {
@@ -54,7 +51,7 @@ namespace Lorrato.RepoUtilityDrones {
             // makeNoLongerReadable frees the CPU copy, so reading or setting pixels on this
             // texture fails afterward.
             tex.SetPixels(pixels); tex.Apply(false, true);
-            tex.name = "Utility " + kind.ToString() + " icon";
+            tex.name = "Utility " + kind + " icon";
             return tex;
         }
 
@@ -93,8 +90,7 @@ namespace Lorrato.RepoUtilityDrones {
             if (lineMaterial != null) return;
             var shader = Shader.Find("Sprites/Default") ?? Shader.Find("Hidden/Internal-Colored");
             if (shader == null) throw new System.InvalidOperationException("No supported world-line shader");
-            var material = new Material(shader) { name = "Utility Drone tether material" };
-            lineMaterial = material;
+            lineMaterial = new Material(shader) { name = "Utility Drone tether material" };
         }
         /// <summary>
         /// The hue steps by .618 per token so consecutive tokens land far apart: token 1 gives .618

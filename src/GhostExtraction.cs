@@ -110,7 +110,7 @@ public static class GhostExtraction
 [HarmonyPatch]
 internal static class GhostBeforeCountOrSuction
 {
-    private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+    private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
     {
         yield return AccessTools.Method(typeof(RoundDirector), "Update");
         yield return AccessTools.Method(typeof(RoundDirector), "HaulCheck");

@@ -207,14 +207,14 @@ internal static class GhostGrounding
         AccessTools.EnumeratorMoveNext(
             AccessTools.Method(typeof(PlayerCollisionGrounded), "ColliderCheck"));
 
-    private static System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> Transpiler(
-        System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> instructions)
+    private static IEnumerable<CodeInstruction> Transpiler(
+        IEnumerable<CodeInstruction> instructions)
     {
         var original = AccessTools.Method(typeof(Physics), nameof(Physics.OverlapSphere),
             new[] { typeof(Vector3), typeof(float), typeof(int), typeof(QueryTriggerInteraction) });
         var replacement = AccessTools.Method(typeof(GhostPhase), nameof(GhostPhase.GroundOverlap));
         int matches = 0;
-        foreach (HarmonyLib.CodeInstruction instruction in instructions)
+        foreach (CodeInstruction instruction in instructions)
         {
             if (instruction.Calls(original))
             {

@@ -168,14 +168,9 @@ namespace Lorrato.RepoUtilityDrones
         {
             get
             {
-                var m = fallbackKey;
-                if (ReferenceEquals(m, null))
-                {
-                    m = new Material(Shader.Find("Sprites/Default"));
-                    m.name = "Utility Ghost key";
-                    fallbackKey = m;
-                }
-                return m;
+                if (ReferenceEquals(fallbackKey, null))
+                    fallbackKey = new Material(Shader.Find("Sprites/Default")) { name = "Utility Ghost key" };
+                return fallbackKey;
             }
         }
 

@@ -26,7 +26,7 @@ namespace Lorrato.RepoUtilityDrones
         /// Valid requires to be positive.
         /// </summary>
         public int Key => Solo ? -A.Id : A.PairToken;
-        public UnityEngine.ConfigurableJoint Joint { get; private set; }
+        public ConfigurableJoint Joint { get; private set; }
         /// <summary>True while the joint's anchors are frozen on concrete targets. Before that, this
         /// is only a user-owned pair/request: it has no target anchors and no cable tension.</summary>
         public bool AnchorsBound { get; private set; }
@@ -79,7 +79,7 @@ namespace Lorrato.RepoUtilityDrones
                 if ((!A.Target.rb.isKinematic || !end.rb.isKinematic) && distance <= maximum)
                 {
                     targetA = A.Target; targetB = end;
-                    limit = DroneRules.CableLength(Vector3.Distance(A.Anchor, anchorB), maximum);
+                    limit = DroneRules.CableLength(distance, maximum);
                     // Offsets are taken in the rigidbody's transform space, matching how WorldA
                     // and WorldB convert them back.
                     localA = targetA.rb.transform.InverseTransformPoint(A.Anchor);
@@ -92,20 +92,20 @@ namespace Lorrato.RepoUtilityDrones
                     solverA = targetA.rb; solverB = targetB.rb;
                     // Each Acquire is balanced by the Release calls in ReleaseJoint.
                     LinkSolver.Acquire(solverA); LinkSolver.Acquire(solverB);
-                    Joint = targetA.rb.gameObject.AddComponent<UnityEngine.ConfigurableJoint>();
+                    Joint = targetA.rb.gameObject.AddComponent<ConfigurableJoint>();
                     Joint.connectedBody = targetB.rb;
                     Joint.autoConfigureConnectedAnchor = false;
                     Joint.anchor = localA;
                     Joint.connectedAnchor = localB;
                     // Limited linear motion with free rotation makes the limit act as a sphere
                     // whose radius is the cable length.
-                    Joint.xMotion = Joint.yMotion = Joint.zMotion = UnityEngine.ConfigurableJointMotion.Limited;
-                    Joint.angularXMotion = Joint.angularYMotion = Joint.angularZMotion = UnityEngine.ConfigurableJointMotion.Free;
+                    Joint.xMotion = Joint.yMotion = Joint.zMotion = ConfigurableJointMotion.Limited;
+                    Joint.angularXMotion = Joint.angularYMotion = Joint.angularZMotion = ConfigurableJointMotion.Free;
                     SetLimit();
                     // The connected bodies keep colliding with each other; preprocessing and
                     // projection stay off.
                     Joint.enableCollision = true; Joint.enablePreprocessing = false;
-                    Joint.projectionMode = UnityEngine.JointProjectionMode.None;
+                    Joint.projectionMode = JointProjectionMode.None;
                     targetA.rb.WakeUp(); targetB.rb.WakeUp();
                 }
             }
@@ -221,7 +221,7 @@ namespace Lorrato.RepoUtilityDrones
             {
                 // Destroy is deferred until after the current update, so the limit is freed and
                 // the body detached right away.
-                Joint.xMotion = Joint.yMotion = Joint.zMotion = UnityEngine.ConfigurableJointMotion.Free;
+                Joint.xMotion = Joint.yMotion = Joint.zMotion = ConfigurableJointMotion.Free;
                 Joint.connectedBody = null; Destroy(Joint); Joint = null;
             }
             // Release returns on a null body, so this also runs when nothing was bound.

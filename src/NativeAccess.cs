@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 
 namespace Lorrato.RepoUtilityDrones;

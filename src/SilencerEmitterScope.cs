@@ -68,7 +68,7 @@ internal static class SilencerEmitterScope
         return methods;
     }
 
-    private static readonly System.Collections.Generic.Dictionary<System.Type, System.Reflection.FieldInfo> capturedOwners = new();
+    private static readonly Dictionary<Type, FieldInfo> capturedOwners = new();
 
     /// <summary>
     /// For nested state-machine instances the enclosing component is read from the captured "this"
@@ -83,7 +83,7 @@ internal static class SilencerEmitterScope
             var type = __instance.GetType();
             if (!capturedOwners.TryGetValue(type, out var field))
             {
-                capturedOwners[type] = field = HarmonyLib.AccessTools.Field(type, "<>4__this");
+                capturedOwners[type] = field = AccessTools.Field(type, "<>4__this");
             }
             component = field?.GetValue(__instance) as UnityEngine.Component;
         }
@@ -135,7 +135,7 @@ internal static class SilencerLoop
 [HarmonyPatch]
 internal static class SilencerFollowTarget
 {
-    private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods() =>
+    private static IEnumerable<MethodBase> TargetMethods() =>
         typeof(Sound).GetMethods().Where(m => m.Name == "Play" && m.GetParameters().Length > 0 && m.GetParameters()[0].ParameterType == typeof(UnityEngine.Transform));
     private static void Prefix(UnityEngine.Transform __0, out SilencerAudioScope.State __state)
     {

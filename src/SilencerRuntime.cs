@@ -49,7 +49,7 @@ public static class SilencerSources
     {
         // Volume is restored only if nobody changed it since it was scaled; if the game wrote a
         // new volume in between, that value is kept and read as the new original.
-        if (lease.Source != null && lease.HasApplied && UnityEngine.Mathf.Abs(lease.Source.volume - lease.Applied) < 0.00001f)
+        if (lease.Source != null && lease.HasApplied && Mathf.Abs(lease.Source.volume - lease.Applied) < 0.00001f)
         {
             lease.Source.volume = lease.Original;
         }
@@ -84,9 +84,9 @@ public static class SilencerSources
         ReleaseInactive();
         // Scanning drone targets for sources is costly, so it runs at most every 0.2 s of unscaled
         // time.
-        if (UnityEngine.Time.unscaledTime >= nextScan)
+        if (Time.unscaledTime >= nextScan)
         {
-            nextScan = UnityEngine.Time.unscaledTime + 0.2f;
+            nextScan = Time.unscaledTime + 0.2f;
             Scan();
         }
         foreach (var lease in leases.Values)
@@ -158,7 +158,7 @@ public static class SilencerSources
                         Bind(sound.Source, owner);
                         continue;
                     }
-                    if (value is System.Collections.Generic.IEnumerable<Sound> group)
+                    if (value is IEnumerable<Sound> group)
                     {
                         foreach (var item in group)
                         {
@@ -174,7 +174,7 @@ public static class SilencerSources
             // are found through the run's voice chat list.
             if (owner is PlayerAvatar avatar && RunManager.instance != null)
             {
-                foreach (var voice in NativeAccess.VoiceChats.Invoke(RunManager.instance))
+                foreach (var voice in NativeAccess.VoiceChats(RunManager.instance))
                 {
                     if (voice != null && VoicePlayer(voice) == avatar)
                     {
@@ -203,8 +203,8 @@ public static class SilencerSources
 /// Runs early in the frame so volumes are back at their original values before other scripts read
 /// or set them.
 /// </summary>
-[UnityEngine.DefaultExecutionOrder(-10000)]
-public sealed class SilencerFrameRestore : UnityEngine.MonoBehaviour
+[DefaultExecutionOrder(-10000)]
+public sealed class SilencerFrameRestore : MonoBehaviour
 {
     private void Update() => SilencerSources.BeginFrame();
     private void OnDestroy() => SilencerSources.Clear();
@@ -219,7 +219,7 @@ public static class SilencerTargets
     /// to its player, then items and valuables, then player parts, then enemies. A plain
     /// PhysGrabObject is the fallback only when nothing else matches; null in gives null out.
     /// </summary>
-    public static UnityEngine.Component Root(UnityEngine.Component source)
+    public static Component Root(Component source)
     {
         if (source == null)
         {
@@ -244,7 +244,7 @@ public static class SilencerTargets
         var controller = source.GetComponentInParent<PlayerController>(true);
         if (controller != null) { return controller.playerAvatarScript; }
         var enemy = source.GetComponentInParent<EnemyParent>(true);
-        return enemy != null ? enemy : (UnityEngine.Component)itemCart;
+        return enemy != null ? enemy : (Component)itemCart;
     }
 
     /// <summary>
@@ -253,7 +253,7 @@ public static class SilencerTargets
     /// </summary>
     public static void ClearCache() { }
 
-    public static bool Same(UnityEngine.Component a, UnityEngine.Component b)
+    public static bool Same(Component a, Component b)
     {
         var root = Root(a);
         return root != null && root == Root(b);
@@ -262,7 +262,7 @@ public static class SilencerTargets
     /// <summary>
     /// Gives 1 (no change) unless the director exists and the source has an active silencer effect.
     /// </summary>
-    public static float Factor(UnityEngine.Component source) =>
+    public static float Factor(Component source) =>
         source == null || DroneDirector.Instance == null ? 1f :
         !DroneDirector.Instance.HasEffect(source, DroneKind.Silencer) ? 1f :
         DroneDirector.Instance.NoiseFactor;

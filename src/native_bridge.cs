@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using Photon.Pun;
 using REPOLib.Modules;
 using UnityEngine;
 
@@ -398,7 +397,7 @@ namespace Lorrato.RepoUtilityDrones
     [HarmonyPatch]
     internal static class TruckCatalogReady
     {
-        private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
         {
             // Patches every declared overload named ItemsInitialize.
             return AccessTools.GetDeclaredMethods(typeof(ItemManager)).Where(m => m.Name == "ItemsInitialize");
@@ -419,7 +418,7 @@ namespace Lorrato.RepoUtilityDrones
     [HarmonyPatch]
     internal static class DroneLocalizationReady
     {
-        private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
         {
             var refresh = AccessTools.Method(typeof(ItemAttributes), "RefreshLocalizations");
             // Each method is patched only if it exists.
