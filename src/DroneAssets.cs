@@ -118,7 +118,7 @@ namespace Lorrato.RepoUtilityDrones
    // The holder is inactive, so the template stays dormant while activeSelf is true. Copies
    // spawned from it therefore start active.
    GameObject prefab=UnityEngine.Object.Instantiate(SafeGetNativeDronePrefab(source) ?? source.prefab.Prefab,holder,false); prefab.SetActive(true);
-   prefab.name=kind==DroneKind.LinkA?LinkAName:kind==DroneKind.LinkB?LinkBName:kind==DroneKind.Escort?"Item Utility Escort":"Item Utility "+kind;
+   prefab.name=kind==DroneKind.LinkA?LinkAName:kind==DroneKind.LinkB?LinkBName:kind==DroneKind.Escort?EscortName:"Item Utility "+kind;
    // The value and colour presets are copied before they are edited, so the source drone's shared
    // assets keep their own price and colours.
    var item=UnityEngine.Object.Instantiate(source); item.name=prefab.name; item.itemName=ResolveName(kind); item.itemNameLocalized=null; item.description=ResolveDescription(kind); item.value=UnityEngine.Object.Instantiate(source.value); item.value.valueMin=item.value.valueMax=DroneRules.ShopValue(kind);

@@ -20,7 +20,7 @@ namespace Lorrato.RepoUtilityDrones {
             // Only a non-host client in a multiplayer room asks, and the request goes to the
             // master client alone.
             if (NativeAccess.Multiplayer && !NativeAccess.Host) {
-                request.RaiseEvent(new object[] { "com.lorrato.repoutilitydrones" }, NetworkingEvents.RaiseMasterClient, SendOptions.SendReliable);
+                request.RaiseEvent(new object[] { Plugin.Guid }, NetworkingEvents.RaiseMasterClient, SendOptions.SendReliable);
             }
         }
 
@@ -28,7 +28,7 @@ namespace Lorrato.RepoUtilityDrones {
             // Only the host answers, and only to a sender still in the room whose payload is the
             // exact one-element session array.
             if (!NativeAccess.Host || !NativeAccess.Multiplayer || !(evt.CustomData is object[] data) || data.Length != 1 ||
-                !(data[0] is string session) || session != "com.lorrato.repoutilitydrones" || PhotonNetwork.CurrentRoom == null ||
+                !(data[0] is string session) || session != Plugin.Guid || PhotonNetwork.CurrentRoom == null ||
                 !PhotonNetwork.CurrentRoom.Players.ContainsKey(evt.Sender)) {
                 return;
             }
@@ -36,7 +36,7 @@ namespace Lorrato.RepoUtilityDrones {
         }
 
         public static void Broadcast(DroneSnapshot snapshot) {
-            state.RaiseEvent(new object[] { "com.lorrato.repoutilitydrones", JsonConvert.SerializeObject(snapshot) }, NetworkingEvents.RaiseOthers, SendOptions.SendReliable);
+            state.RaiseEvent(new object[] { Plugin.Guid, JsonConvert.SerializeObject(snapshot) }, NetworkingEvents.RaiseOthers, SendOptions.SendReliable);
         }
 
         static void ReceiveState(EventData evt) {
@@ -44,7 +44,7 @@ namespace Lorrato.RepoUtilityDrones {
             // 32768 characters before any parsing.
             if (!NativeAccess.Multiplayer || NativeAccess.Host || PhotonNetwork.MasterClient == null ||
                 evt.Sender != PhotonNetwork.MasterClient.ActorNumber || !(evt.CustomData is object[] data) || data.Length != 2 ||
-                !(data[0] is string session) || session != "com.lorrato.repoutilitydrones" || !(data[1] is string payload) ||
+                !(data[0] is string session) || session != Plugin.Guid || !(data[1] is string payload) ||
                 payload.Length > 32768) {
                 return;
             }

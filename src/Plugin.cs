@@ -57,7 +57,7 @@ public static class PairStore {
     public static void AwardPartner(StatsManager stats) {
         // Buying kit A also grants kit B, and a pending token is recorded for each side so the
         // next two drones that bind share that token.
-        var data = Data ?? throw new InvalidOperationException("Stats not ready"); int token = DroneRules.NextToken(data); data.Add("pendingA/" + token, 1); data.Add("pendingB/" + token, 1); stats.ItemPurchase("Item Utility Link B");
+        var data = Data ?? throw new InvalidOperationException("Stats not ready"); int token = DroneRules.NextToken(data); data.Add("pendingA/" + token, 1); data.Add("pendingB/" + token, 1); stats.ItemPurchase(DroneRules.LinkBName);
     }
     public static void Bind(UtilityDrone drone) {
         // Only the host binds, only link kinds are bound, nothing is bound in the shop, and drones
@@ -74,5 +74,5 @@ public static class PairStore {
 }
 [HarmonyPatch(typeof(StatsManager), "Start")] internal static class PairDictionaryInit { private static void Postfix() => _ = PairStore.Data; }
 [HarmonyPatch(typeof(StatsManager), "LoadGame")] internal static class PairLoad { private static void Prefix() { DroneAssets.TryRegister(); PairStore.ClearForLoad(); } }
-[HarmonyPatch(typeof(StatsManager), nameof(StatsManager.ItemPurchase))] internal static class LinkKitPurchase { private static void Postfix(StatsManager __instance,string itemName) { if (itemName == "Item Utility Link A" && NativeAccess.Host && DroneAssets.Ready) PairStore.AwardPartner(__instance); } }
+[HarmonyPatch(typeof(StatsManager), nameof(StatsManager.ItemPurchase))] internal static class LinkKitPurchase { private static void Postfix(StatsManager __instance,string itemName) { if (itemName == DroneRules.LinkAName && NativeAccess.Host && DroneAssets.Ready) PairStore.AwardPartner(__instance); } }
 [HarmonyPatch(typeof(StatsManager), nameof(StatsManager.ItemRemove))] internal static class PairLost { private static void Postfix(string instanceName) => PairStore.Remove(instanceName); }
