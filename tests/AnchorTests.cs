@@ -16,7 +16,7 @@ public class AnchorTests
         DroneDirector.Instance.Anchors[NativeAccess.Id(target)].GetComponentInChildren<LineRenderer>();
     static AnchorMode State(PhysGrabObject target) => DroneDirector.Instance.AnchorState(target);
 
-    [Fact] // J10
+    [Fact]
     public void AnchorOnAnEnemyCutsItsAgentSpeedEachFrameDragsAndDrains()
     {
         Host.Level();
@@ -46,7 +46,7 @@ public class AnchorTests
         Assert.Equal(AnchorMode.Off, State(body));
     }
 
-    [Fact] // J11
+    [Fact]
     public void AnchorBrakesCargoOnSupportsGyrosWhenCarriedBreaksAwayAndBracesDoors()
     {
         Host.Level();

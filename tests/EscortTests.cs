@@ -20,7 +20,7 @@ public class EscortTests
 
     static Vector3 Flat(Vector3 v) { v.y = 0f; return v; }
 
-    [Fact] // J12
+    [Fact]
     public void EscortCarriesValuableThroughADoorToTheActivePointThenReturnsToItsOwnerAndSwitchesOff()
     {
         Host.Level();

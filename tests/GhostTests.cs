@@ -13,7 +13,7 @@ public class GhostTests
         Solid(cargo).All(a => Solid(player).All(b => Physics.GetIgnoreCollision(a, b) == ignored));
     static void Move(Component c, Vector3 at) { c.transform.position = at; EngineLoop.Frames(6); }
 
-    [Fact] // J7
+    [Fact]
     public void GhostedValuableLetsPlayersThroughTurnsTranslucentAndStaysOutOfTheHaulUntilSwitchedOff()
     {
         Host.Level();
@@ -59,7 +59,7 @@ public class GhostTests
         Assert.Equal(0, GhostPhase.OwnedCollisionPairs);
     }
 
-    [Fact] // J8
+    [Fact]
     public void GhostOnAPlayerHoldsEnemyVisionFreezeAndDrainsBatteryEachHostFrame()
     {
         Host.Level();
@@ -91,7 +91,7 @@ public class GhostTests
         Assert.Equal(0f, Freeze(player));
     }
 
-    [Fact] // J7 branches: late players, native pairs kept, ground filter, restore only once clear
+    [Fact] // Ghost on a valuable: late players, native pairs kept, ground filter, restore only once clear
     public void PhaseCoversLatePlayersKeepsNativePairsAndFiltersGroundUntilThePlayerIsClear()
     {
         Host.Level();

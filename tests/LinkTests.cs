@@ -28,7 +28,7 @@ public class LinkTests
         return (drones[0], drones[1]);
     }
 
-    [Fact] // J4
+    [Fact]
     public void LinkKitBuysBothDronesThatBindOnePairSavedWithTheRun()
     {
         Host.Level(GameHost.ShopLevel);
@@ -70,7 +70,7 @@ public class LinkTests
         finally { foreach (string name in bought) stats.ItemRemove(name); }
     }
 
-    [Fact] // J5
+    [Fact]
     public void PairedLinkDronesHoldAReelingCableThatReleasesWhenOverStretched()
     {
         Host.Level();
@@ -143,7 +143,7 @@ public class LinkTests
         Assert.Empty(Director.Links);
     }
 
-    [Fact] // J6
+    [Fact]
     public void AnUnpairedLinkDroneTethersToTheBestPartnerWithinFourMetres()
     {
         Host.Level();

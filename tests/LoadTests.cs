@@ -9,7 +9,7 @@ using Xunit;
 
 public class LoadTests
 {
-    [Fact] // J1
+    [Fact]
     public void ChainloaderLoadsThePluginWithItsConfigPatchesEventsAndDirector()
     {
         Host.Boot();
@@ -32,7 +32,7 @@ public class LoadTests
         Assert.Equal(before + 1, Host.SceneChanges);
     }
 
-    [Fact] // J2
+    [Fact]
     public void CatalogClonesSixTemplatesAndStocksFiveKits()
     {
         Host.Level(GameHost.ShopLevel);
@@ -69,7 +69,7 @@ public class LoadTests
         Assert.All(templates, t => Assert.True(t != null));
     }
 
-    [Fact] // J3
+    [Fact]
     public void NamesAndDescriptionsFollowTheLanguageCode()
     {
         Host.Level();
@@ -91,7 +91,7 @@ public class LoadTests
         finally { SemiFunc.localeCode = "en"; DroneAssets.RefreshLocalization(true); }
     }
 
-    [Fact] // J14
+    [Fact]
     public void HostKeepsPoweredDronesInZeroGravityWithDrag()
     {
         Host.Level();

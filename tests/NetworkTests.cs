@@ -21,7 +21,7 @@ public class NetworkTests
     static DroneSnapshot? last;
     static void Last(EventData data) { if (data.Code == StateEvent.EventCode) last = JsonConvert.DeserializeObject<DroneSnapshot>((string)((object[])data.CustomData)[1]); }
 
-    [Fact] // J13
+    [Fact]
     public void HostSnapshotIsAppliedOnAClientThatAsksEveryThreeSecondsAndDropsItWhenStale()
     {
         Host.Level();

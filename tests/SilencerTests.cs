@@ -15,7 +15,7 @@ public class SilencerTests
 
     static float Radius() => EnemyDirector.instance.investigations[EnemyDirector.instance.investigations.Count - 1].radius;
 
-    [Fact] // J9
+    [Fact]
     public void SilencerScalesItsValuablesLoopImpactsAndHearingThenRestores()
     {
         Host.Level();
@@ -59,7 +59,7 @@ public class SilencerTests
         Assert.Equal(12f, Radius(), 4);
     }
 
-    [Fact] // J9
+    [Fact]
     public void SilencerOnACartQuietsItsContentsAndOnAPlayerItsVoice()
     {
         Host.Level();
