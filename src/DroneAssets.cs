@@ -46,6 +46,11 @@ namespace Lorrato.RepoUtilityDrones
    foreach(DroneKind kind in Enum.GetValues(typeof(DroneKind))) if(!Registered.ContainsKey(kind) || !Templates.TryGetValue(kind,out GameObject template) || template==null) Register(source,kind);
    return BindCurrentCatalog();
   }
+  /// <summary>
+  /// TryRegister for the catalog patches: a failure is logged as the director logs it, and the
+  /// game's catalog method runs on.
+  /// </summary>
+  internal static void TryRegisterLogged(){ try{ TryRegister(); }catch(Exception exception){ Plugin.Log.LogError("Drone registration failed: "+exception); } }
   static void SyncPrefabPools(Item item,GameObject template){
    if(item==null||item.prefab==null||template==null)return;
    // With no resource path, "Items/"+name is used. Both the path and the bare name map to the

@@ -392,7 +392,7 @@ namespace Lorrato.RepoUtilityDrones
         /// TryRegister is reached from several catalog entry points, whichever runs first, so it
         /// must tolerate repeated calls.
         /// </summary>
-        private static void Postfix() { try { DroneAssets.TryRegister(); } catch (Exception exception) { Plugin.Log.LogError("Drone registration failed: " + exception); } }
+        private static void Postfix() => DroneAssets.TryRegisterLogged();
     }
     [HarmonyPatch]
     internal static class TruckCatalogReady
@@ -402,17 +402,17 @@ namespace Lorrato.RepoUtilityDrones
             // Patches every declared overload named ItemsInitialize.
             return AccessTools.GetDeclaredMethods(typeof(ItemManager)).Where(m => m.Name == "ItemsInitialize");
         }
-        private static void Prefix() { try { DroneAssets.TryRegister(); } catch (Exception exception) { Plugin.Log.LogError("Drone registration failed: " + exception); } }
+        private static void Prefix() => DroneAssets.TryRegisterLogged();
     }
     [HarmonyPatch(typeof(ShopManager), "GetAllItemsFromStatsManager")]
     internal static class ShopCatalogReady
     {
-        private static void Prefix() { try { DroneAssets.TryRegister(); } catch (Exception exception) { Plugin.Log.LogError("Drone registration failed: " + exception); } }
+        private static void Prefix() => DroneAssets.TryRegisterLogged();
     }
     [HarmonyPatch(typeof(ItemManager), "GetPurchasedItems")]
     internal static class OwnedCatalogReady
     {
-        private static void Prefix() { try { DroneAssets.TryRegister(); } catch (Exception exception) { Plugin.Log.LogError("Drone registration failed: " + exception); } }
+        private static void Prefix() => DroneAssets.TryRegisterLogged();
     }
     /// <summary>Reapplies drone localization after item attributes refresh or set up.</summary>
     [HarmonyPatch]
